@@ -1,0 +1,13 @@
+using System;
+using System.IO.Ports;
+
+namespace EllaNex.SerialLoader
+{
+    public class VerifierException : Exception
+    {
+        public VerifierException(string message)
+            : base(message)
+        {
+        }
+    }
+}
