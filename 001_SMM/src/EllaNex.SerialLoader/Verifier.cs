@@ -648,7 +648,7 @@ namespace EllaNex.SerialLoader
                 {
                   currentMode = SendCommand(bootPassword + "\r", true);
                   if (currentMode == CLIMode.ARM_BOOT) return;
-                  if (currentMode != CLIMode.ARM_BOOTPASSWORD) throw new LoaderException("unexpected response after sending boot password");
+                  if (currentMode != CLIMode.ARM_BOOTPASSWORD) throw new VerifierException("unexpected response after sending boot password");
                 }
               }
             }

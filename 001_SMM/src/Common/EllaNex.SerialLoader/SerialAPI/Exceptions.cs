@@ -10,4 +10,12 @@ namespace EllaNex.SerialLoader
         {
         }
     }
+
+    public class LoaderException : Exception
+    {
+        public LoaderException(string message)
+            : base(message)
+        {
+        }
+    }
 }
