@@ -96,7 +96,8 @@ namespace EllaNex.TerminalInstaller
             view.AllowNew = false;
             view.Sort = sort;
             dataGrid.DataSource = view;
-            dataGrid.CurrentRowIndex = rowIndex;
+            if (dataGrid.IsHandleCreated) // Mono's DataGrid takes no current row before its window exists
+                dataGrid.CurrentRowIndex = rowIndex;
             dataTable.RowDeleted += dataTable_RowDeleted;
             dataTable.RowChanged += dataTable_RowChanged;
             _dataTable = dataTable;

@@ -22,7 +22,7 @@ namespace EllaNex.TerminalInstaller
         #region Constants and fields
 
         private const string CSVFILE = "TerminalInstaller.csv";
-        internal const string CRYPTKEY = "<RSAKeyValue>RSA_KEY_XML_PLACEHOLDER</RSAKeyValue>";
+        internal const string CRYPTKEY = "<RSAKeyValue><Modulus>klIBM/WBCa30AZrA0BO5zwdNRwKjfF68XUha7Y6upnQtSllskJNFfc4aCWRaKMN/1LVLUb6olpL7c5oBYL9Oq1ULGuhq2Iy987Z1GSzwD44Mfo2xu1r9TTzzGyT6FDU2EqPICUENwEKOTqkuU9mT+UBsMqj2nDOs3kwo0ojPTD8=</Modulus><Exponent>AQAB</Exponent><P>pX55+gCSfoFumLlzkWM9FBfnhur6rm9tp2JeJVzD24li+tj2CkQ1mkHC0j68zvx9oCGWwWwz05+MFuG9gBg8lQ==</P><Q>4lcqmThctd3ImX8n6lar4qLUrWbPPDsVx6gRBW3wPPnXeXtTetdFfNvAHqcb4d4KXIn0D8P99aO4NLF4RKgcgw==</Q><DP>IAbw/iPcNeVAjQfeyLUm3dueb+rLprRjyS/tPlfMg5D7+cXBH82Bfh/Z3yxLB9evTC0T6szQ3tSSnN8E+GQ4XQ==</DP><DQ>fcKs+qFkcfCfCxqp1Pz/WFfdD9P2BaNWwK7Tdk7VkyvG28r4YWLHS07WerGjPmafHzfPkgr2SswDB9Qr3QoDfQ==</DQ><InverseQ>eZrwGoJ++NXMvJWgeMRrPkxhJKcmOtFmrQ+a0TFBTkcUj/uDERJj9Pg9icCUy2o/9MRTUaQZSifasI85dR8UPQ==</InverseQ><D>ARChu5wU1VozxXM35gvOtWgLMvIc+IHEAzXMm6AHO2TrE3h1JtQ7lD/Uxq65TUSnAIhVRQILPhVRyTScv/SEgQ3iTrsuAtHG1r5rpkqM51kAmlaGMT6tC5T5FY9bmup6jsJBqGqYx9IaHxF3TZYtS1q/4zjZ09p0bE+Gxz5SEYk=</D></RSAKeyValue>";
 
         private SerialPort _serialPort;
         private Booter _booter;
@@ -836,8 +836,8 @@ namespace EllaNex.TerminalInstaller
                     _serialPort.BaudRate = 9600;
                     _serialPort.DataBits = 8;
                     _serialPort.StopBits = StopBits.One;
-                    _serialPort.ReceivedBytesThreshold = 1;
                     _serialPort.Open();
+                    MonoDataReceived.Start(_serialPort);
 
                     return true;
                 }
@@ -1105,15 +1105,15 @@ namespace EllaNex.TerminalInstaller
                 }
                 else
                 {
-                    if (verifyState == Verifier.VerifyStateEnum.None)
+                    if (verifyState == Verifier.VerifyStateEnum.Pending)
                     {
                         switch (verifyType)
                         {
                             case Verifier.VerifyTypeEnum.IDPRegistration:
                                 InitializeVerifyListView(Verifier.VerifyTypeEnum.IDPRegistration, CommonResource.IDPRegistration);
                                 break;
-                            case Verifier.VerifyTypeEnum.IDPSignal:
-                                InitializeVerifyListView(Verifier.VerifyTypeEnum.IDPSignal, CommonResource.IDPSignalStrength);
+                            case Verifier.VerifyTypeEnum.IDPSignalStrength:
+                                InitializeVerifyListView(Verifier.VerifyTypeEnum.IDPSignalStrength, CommonResource.IDPSignalStrength);
                                 break;
                             case Verifier.VerifyTypeEnum.GPSFix:
                                 InitializeVerifyListView(Verifier.VerifyTypeEnum.GPSFix, CommonResource.GPSFix);
@@ -1124,14 +1124,14 @@ namespace EllaNex.TerminalInstaller
                             case Verifier.VerifyTypeEnum.GPRS1Registration:
                                 InitializeVerifyListView(Verifier.VerifyTypeEnum.GPRS1Registration, CommonResource.GPRS1Registration);
                                 break;
-                            case Verifier.VerifyTypeEnum.GPRS1Signal:
-                                InitializeVerifyListView(Verifier.VerifyTypeEnum.GPRS1Signal, CommonResource.GPRS1SignalStrength);
+                            case Verifier.VerifyTypeEnum.GPRS1SignalStrength:
+                                InitializeVerifyListView(Verifier.VerifyTypeEnum.GPRS1SignalStrength, CommonResource.GPRS1SignalStrength);
                                 break;
                             case Verifier.VerifyTypeEnum.GPRS2Registration:
                                 InitializeVerifyListView(Verifier.VerifyTypeEnum.GPRS2Registration, CommonResource.GPRS2Registration);
                                 break;
-                            case Verifier.VerifyTypeEnum.GPRS2Signal:
-                                InitializeVerifyListView(Verifier.VerifyTypeEnum.GPRS2Signal, CommonResource.GPRS2SignalStrength);
+                            case Verifier.VerifyTypeEnum.GPRS2SignalStrength:
+                                InitializeVerifyListView(Verifier.VerifyTypeEnum.GPRS2SignalStrength, CommonResource.GPRS2SignalStrength);
                                 break;
                         }
                     }
@@ -1143,11 +1143,11 @@ namespace EllaNex.TerminalInstaller
                             {
                                 switch (verifyState)
                                 {
-                                    case Verifier.VerifyStateEnum.Starting:
+                                    case Verifier.VerifyStateEnum.Verifying:
                                         listViewItem.SubItems[1].Text = CommonResource.Verifying;
                                         listViewItem.ImageIndex = 4;
                                         break;
-                                    case Verifier.VerifyStateEnum.Succeeded:
+                                    case Verifier.VerifyStateEnum.Completed:
                                         listViewItem.SubItems[1].Text = CommonResource.Verified;
                                         listViewItem.ImageIndex = 1;
                                         break;
@@ -1166,10 +1166,10 @@ namespace EllaNex.TerminalInstaller
 
                     switch (verifyState)
                     {
-                        case Verifier.VerifyStateEnum.Starting:
+                        case Verifier.VerifyStateEnum.Verifying:
                             verifyText = CommonResource.VerifyStartingX;
                             break;
-                        case Verifier.VerifyStateEnum.Succeeded:
+                        case Verifier.VerifyStateEnum.Completed:
                             verifyText = CommonResource.VerifyCompletedX;
                             break;
                         case Verifier.VerifyStateEnum.Failed:
@@ -1184,7 +1184,7 @@ namespace EllaNex.TerminalInstaller
                         case Verifier.VerifyTypeEnum.IDPRegistration:
                             verifyType2 = CommonResource.IDPRegistration;
                             break;
-                        case Verifier.VerifyTypeEnum.IDPSignal:
+                        case Verifier.VerifyTypeEnum.IDPSignalStrength:
                             verifyType2 = CommonResource.IDPSignalStrength;
                             break;
                         case Verifier.VerifyTypeEnum.GPSFix:
@@ -1196,13 +1196,13 @@ namespace EllaNex.TerminalInstaller
                         case Verifier.VerifyTypeEnum.GPRS1Registration:
                             verifyType2 = CommonResource.GPRS1Registration;
                             break;
-                        case Verifier.VerifyTypeEnum.GPRS1Signal:
+                        case Verifier.VerifyTypeEnum.GPRS1SignalStrength:
                             verifyType2 = CommonResource.GPRS1SignalStrength;
                             break;
                         case Verifier.VerifyTypeEnum.GPRS2Registration:
                             verifyType2 = CommonResource.GPRS2Registration;
                             break;
-                        case Verifier.VerifyTypeEnum.GPRS2Signal:
+                        case Verifier.VerifyTypeEnum.GPRS2SignalStrength:
                             verifyType2 = CommonResource.GPRS2SignalStrength;
                             break;
                     }
@@ -1513,7 +1513,7 @@ namespace EllaNex.TerminalInstaller
         private void AppendText(RichTextBox richTextBox, string text)
         {
             HideSelection(richTextBox, false);
-            richTextBox.AppendText(text); // Append the text
+            richTextBox.AppendText(text.Replace("\r\n", "\n").Replace('\r', '\n')); // Append the text (Mono's RichTextBox breaks lines at \n only)
         }
 
         // Append text with bold font and default color
@@ -1605,7 +1605,7 @@ namespace EllaNex.TerminalInstaller
                             break;
 
                         // Cancel
-                        case Loader.CompleteResultEnum.Cancel:
+                        case Loader.CompleteResultEnum.Cancelled:
                             Failed();
 
                             switch (_actionType)
