@@ -7,7 +7,7 @@ using TerminalStandIn;
 
 namespace EllaNex.Tests
 {
-    // A terminal stand-in with an open serial port to it, as the program opens one
+    // A terminal stand-in, with a serial port to it opened as the program opens one
     internal sealed class TerminalLine : IDisposable
     {
         private static int _count;
@@ -15,7 +15,7 @@ namespace EllaNex.Tests
         public readonly Terminal Terminal;
         public readonly SerialPort Port;
 
-        public TerminalLine(Action<Terminal> options = null)
+        public TerminalLine(Action<Terminal> options = null, bool open = true)
         {
             PortName = "/dev/ttyUSB" + (80 + Interlocked.Increment(ref _count));
             Terminal = new Terminal(PortName);
@@ -24,9 +24,12 @@ namespace EllaNex.Tests
                 options(Terminal);
             }
             Terminal.Start();
-            Port = new SerialPort(PortName, 9600);
-            Port.Open();
-            MonoDataReceived.Start(Port);
+            if (open)
+            {
+                Port = new SerialPort(PortName, 9600);
+                Port.Open();
+                MonoDataReceived.Start(Port);
+            }
         }
 
         public string PortName { get; private set; }
@@ -46,7 +49,10 @@ namespace EllaNex.Tests
 
         public void Dispose()
         {
-            Port.Close();
+            if (Port != null)
+            {
+                Port.Close();
+            }
             Terminal.Dispose();
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -6,6 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using EllaNex.TerminalInstaller;
 using EllaNex.TerminalInstaller.Properties;
+using Xunit;
 
 namespace EllaNex.Tests
 {
@@ -70,6 +72,30 @@ namespace EllaNex.Tests
         {
             return (T)instance.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(instance);
         }
+
+        // Answers the open message box or file dialog with that title and button: types the file name, if any, and clicks the button
+        public static void Answer(string title, string button, string fileName = null)
+        {
+            Form dialog = null;
+            Assert.True(WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form =>
+                form.Text == title && form.Controls.OfType<Button>().Any(control => control.Text == button))) != null), "no " + title);
+            Invoke(() =>
+            {
+                if (fileName != null)
+                {
+                    dialog.Controls.OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
+                }
+                dialog.Controls.OfType<Button>().First(control => control.Text == button).PerformClick();
+            });
+            Assert.True(WaitFor(() => !Application.OpenForms.Cast<Form>().Contains(dialog)));
+        }
+
+        // Clicks an item of a form's context menu, the menu shown over the control given
+        public static void ClickMenuItem(Form form, Control control, string item)
+        {
+            Field<ContextMenuStrip>(form, "contextMenuStrip").Show(control, new Point(20, 20));
+            Field<ToolStripItem>(form, item).PerformClick();
+        }
     }
 
     // The Terminal Installer's main window, opened with the settings given over the defaults
@@ -98,6 +124,34 @@ namespace EllaNex.Tests
             return Ui.Field<T>(Form, name);
         }
 
+        public string Log
+        {
+            get { return Ui.Invoke(() => Form.logTextBox.Text); }
+        }
+
+        public string Status
+        {
+            get { return Ui.Invoke(() => Form.statusTextLabel.Text); }
+        }
+
+        // The load or verify list, each item as "text: status"
+        public string[] Items
+        {
+            get { return Ui.Invoke(() => Form.loadListView.Items.Cast<ListViewItem>().Select(item => item.Text + ": " + item.SubItems[1].Text).ToArray()); }
+        }
+
+        public bool WaitForLog(string text, int seconds = 60)
+        {
+            return Ui.WaitFor(() => Form.logTextBox.Text.Contains(text), seconds);
+        }
+
+        // Connects to the port of the settings, as the Connect button does
+        public void Connect()
+        {
+            Click("connectToolStripButton");
+            Assert.True(WaitForLog("Connected to "));
+        }
+
         // Clicks a tool strip button of the window, returning at once (the click may open a modal dialog)
         public void Click(string button)
         {
@@ -106,7 +160,13 @@ namespace EllaNex.Tests
 
         public void Dispose()
         {
-            Ui.Invoke(() => Form.Close());
+            Ui.Invoke(() =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                {
+                    form.Close();
+                }
+            });
         }
     }
 }
