@@ -41,31 +41,17 @@ namespace EllaNex.Tests
             }
         }
 
-        // Opens the options from the window, types a boot password and closes them with the button given
-        private static void SetBootPassword(InstallerWindow window, string bootPassword, bool ok)
-        {
-            window.Click("optionsToolStripButton");
-            Assert.True(Ui.WaitFor(() => Application.OpenForms.OfType<OptionsDialog>().Any()));
-            Ui.Invoke(() =>
-            {
-                OptionsDialog dialog = Application.OpenForms.OfType<OptionsDialog>().Single();
-                Ui.Field<TextBox>(dialog, "bootPasswordTextBox").Text = bootPassword;
-                ((Button)(ok ? dialog.AcceptButton : dialog.CancelButton)).PerformClick();
-            });
-            Assert.True(Ui.WaitFor(() => !Application.OpenForms.OfType<OptionsDialog>().Any()));
-        }
-
         [Fact]
         public void OptionsStoreTheBootPasswordEncryptedOnOkOnly()
         {
             using (InstallerWindow window = new InstallerWindow())
             {
-                SetBootPassword(window, "boot secret", true);
+                window.SetOption("bootPasswordTextBox", "boot secret");
                 string stored = Settings.Default.BootPassword;
                 Assert.NotEqual("boot secret", stored);
                 Assert.Equal("boot secret", Password.Decrypt(stored, TerminalInstallerForm.CRYPTKEY));
 
-                SetBootPassword(window, "other", false);
+                window.SetOption("bootPasswordTextBox", "other", false);
                 Assert.Equal(stored, Settings.Default.BootPassword);
             }
         }

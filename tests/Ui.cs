@@ -145,6 +145,20 @@ namespace EllaNex.Tests
             return Ui.WaitFor(() => Form.logTextBox.Text.Contains(text), seconds);
         }
 
+        // Opens the options from the window, types into one of their text boxes and closes them with OK or Cancel
+        public void SetOption(string textBox, string text, bool ok = true)
+        {
+            Click("optionsToolStripButton");
+            Assert.True(Ui.WaitFor(() => Application.OpenForms.OfType<OptionsDialog>().Any()));
+            Ui.Invoke(() =>
+            {
+                OptionsDialog options = Application.OpenForms.OfType<OptionsDialog>().Single();
+                Ui.Field<TextBox>(options, textBox).Text = text;
+                ((Button)(ok ? options.AcceptButton : options.CancelButton)).PerformClick();
+            });
+            Assert.True(Ui.WaitFor(() => !Application.OpenForms.OfType<OptionsDialog>().Any()));
+        }
+
         // Connects to the port of the settings, as the Connect button does
         public void Connect()
         {

@@ -176,14 +176,7 @@ namespace EllaNex.Tests
             Func<string[]> names = () => Ui.Invoke(() => packages.Items.Cast<object>().Select(item => item.ToString()).ToArray());
             Assert.Equal(new[] { "Demo" }, names());
 
-            _window.Click("optionsToolStripButton");
-            Assert.True(Ui.WaitFor(() => Application.OpenForms.OfType<OptionsDialog>().Any()));
-            Ui.Invoke(() =>
-            {
-                OptionsDialog options = Application.OpenForms.OfType<OptionsDialog>().Single();
-                Ui.Field<TextBox>(options, "packageDirectoryTextBox").Text = folder;
-                ((Button)options.AcceptButton).PerformClick();
-            });
+            _window.SetOption("packageDirectoryTextBox", folder);
             Assert.True(Ui.WaitFor(() => names().SequenceEqual(new[] { "Other" })));
 
             Packages.Create(folder, "Added", null, "ARMAux-2.bin");
@@ -236,14 +229,7 @@ namespace EllaNex.Tests
                 settings.PackageDirectory = _directory;
             }))
             {
-                window.Click("optionsToolStripButton");
-                Assert.True(Ui.WaitFor(() => Application.OpenForms.OfType<OptionsDialog>().Any()));
-                Ui.Invoke(() =>
-                {
-                    OptionsDialog options = Application.OpenForms.OfType<OptionsDialog>().Single();
-                    Ui.Field<TextBox>(options, "bootPasswordTextBox").Text = "secret";
-                    ((Button)options.AcceptButton).PerformClick();
-                });
+                window.SetOption("bootPasswordTextBox", "secret");
                 window.Connect();
                 Assert.True(window.WaitForLog("lua> "));
 
