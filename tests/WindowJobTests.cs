@@ -145,7 +145,7 @@ namespace EllaNex.Tests
         public void PackageThatIsNotAZipLoadsNothing()
         {
             File.WriteAllText(Path.Combine(_directory, "Broken.idppkg"), "not a zip");
-            ComboBox packages = Ui.Invoke(() => _window.Form.Controls.Find("packageComboBox", true).Cast<ComboBox>().Single());
+            ComboBox packages = _window.Field<ComboBox>("packageComboBox");
             Assert.True(Ui.WaitFor(() => packages.Items.Count == 2));
             Ui.Invoke(() => packages.SelectedItem = packages.Items.Cast<object>().Single(item => item.ToString() == "Broken"));
             _window.Connect();
@@ -172,7 +172,7 @@ namespace EllaNex.Tests
         {
             string folder = Path.Combine(_directory, "other");
             Packages.Create(folder, "Other", null, "ARMAux-1.bin");
-            ComboBox packages = Ui.Invoke(() => _window.Form.Controls.Find("packageComboBox", true).Cast<ComboBox>().Single());
+            ComboBox packages = _window.Field<ComboBox>("packageComboBox");
             Func<string[]> names = () => Ui.Invoke(() => packages.Items.Cast<object>().Select(item => item.ToString()).ToArray());
             Assert.Equal(new[] { "Demo" }, names());
 
