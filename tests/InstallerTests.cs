@@ -14,10 +14,9 @@ namespace EllaNex.Tests
         private static bool OpenOptions(InstallerWindow window, string password)
         {
             window.Click("optionsToolStripButton");
-            Assert.True(Ui.WaitFor(() => Application.OpenForms.OfType<OptionsPasswordDialog>().Any()));
+            OptionsPasswordDialog dialog = Ui.WaitForForm<OptionsPasswordDialog>();
             Ui.Invoke(() =>
             {
-                OptionsPasswordDialog dialog = Application.OpenForms.OfType<OptionsPasswordDialog>().Single();
                 dialog.Controls.OfType<TextBox>().Single().Text = password;
                 ((Button)dialog.AcceptButton).PerformClick();
             });

@@ -62,10 +62,12 @@ namespace EllaNex.Tests
             return false;
         }
 
-        // The open form of that type, or null
-        public static T OpenForm<T>() where T : Form
+        // Waits for the one open form of that type, and gives it back
+        public static T WaitForForm<T>() where T : Form
         {
-            return Invoke(() => Application.OpenForms.OfType<T>().FirstOrDefault());
+            T form = null;
+            Assert.True(WaitFor(() => (form = Application.OpenForms.OfType<T>().SingleOrDefault()) != null), "no " + typeof(T).Name);
+            return form;
         }
 
         public static T Field<T>(object instance, string name)
@@ -149,10 +151,9 @@ namespace EllaNex.Tests
         public void SetOption(string textBox, string text, bool ok = true)
         {
             Click("optionsToolStripButton");
-            Assert.True(Ui.WaitFor(() => Application.OpenForms.OfType<OptionsDialog>().Any()));
+            OptionsDialog options = Ui.WaitForForm<OptionsDialog>();
             Ui.Invoke(() =>
             {
-                OptionsDialog options = Application.OpenForms.OfType<OptionsDialog>().Single();
                 Ui.Field<TextBox>(options, textBox).Text = text;
                 ((Button)(ok ? options.AcceptButton : options.CancelButton)).PerformClick();
             });

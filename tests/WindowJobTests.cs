@@ -67,8 +67,7 @@ namespace EllaNex.Tests
         public void InstallLoadsVerifiesStartsAndKeepsHistory()
         {
             _window.Click("installHistoryToolStripButton");
-            Assert.True(Ui.WaitFor(() => Application.OpenForms.OfType<InstallHistoryDialog>().Any()));
-            DataGrid grid = Ui.Invoke(() => Application.OpenForms.OfType<InstallHistoryDialog>().Single().dataGrid);
+            DataGrid grid = Ui.WaitForForm<InstallHistoryDialog>().dataGrid;
             int rows = Ui.Invoke(() => ((DataView)grid.DataSource).Count);
             _window.Connect();
 
@@ -253,8 +252,7 @@ namespace EllaNex.Tests
             using (InstallerWindow window = new InstallerWindow())
             {
                 window.Click("installHistoryToolStripButton");
-                Assert.True(Ui.WaitFor(() => Application.OpenForms.OfType<InstallHistoryDialog>().Any()));
-                InstallHistoryDialog history = Ui.Invoke(() => Application.OpenForms.OfType<InstallHistoryDialog>().Single());
+                InstallHistoryDialog history = Ui.WaitForForm<InstallHistoryDialog>();
 
                 // Rows are newest first; the context menu exports the selected ones
                 string export = Path.Combine(_directory, "export.csv");
