@@ -16,8 +16,8 @@
 
 static int is_pseudo_terminal(int fd)
 {
-    char *name = ttyname(fd);
-    return name != NULL && strncmp(name, "/dev/pts/", 9) == 0;
+    char name[64];
+    return ttyname_r(fd, name, sizeof(name)) == 0 && strncmp(name, "/dev/pts/", 9) == 0;
 }
 
 int ioctl(int fd, unsigned long request, ...)

@@ -18,6 +18,7 @@ namespace EllaNex.Tests
                 booter.Reset += () => log.Add("<Reset>");
                 booter.Complete += result => log.Add("<" + result + ">");
                 booter.StartBoot();
+                Assert.True(log.WaitFor("lua> "));
 
                 line.Terminal.PowerCycle();
                 Assert.True(log.WaitFor("<Reset>"));

@@ -114,6 +114,7 @@ namespace EllaNex.Tests
         public void StartAloneStartsTheApplication()
         {
             _window.Connect();
+            Assert.True(_window.WaitForLog("lua> "));
             _line.Terminal.PowerCycle();
             Assert.True(_window.WaitForLog("Reset detected"));
             _window.Click("startToolStripButton");
