@@ -296,5 +296,24 @@ namespace EllaNex.Tests
                 Assert.True(Ui.WaitFor(() => new FileInfo(csvPath).Length == 0));
             }
         }
+
+        [Fact]
+        public void InstallHistoryShowsTheRowsTheFileGains()
+        {
+            string csvPath = TerminalInstallerForm.GetCsvFilePath();
+            File.WriteAllLines(csvPath, new[] { TerminalInstallerForm.GetCsvHeader(), "2026-01-01 10:00:00,pc,user,First,md5a,01234567SKY0001," });
+            using (InstallerWindow window = new InstallerWindow())
+            {
+                window.Click("installHistoryToolStripButton");
+                DataGrid grid = Ui.WaitForForm<InstallHistoryDialog>().dataGrid;
+                // The grid draws its current cell with an edit box over it
+                Func<string, bool> shows = text => grid.Controls.OfType<TextBox>().Where(box => box.Visible).Select(box => box.Text).SequenceEqual(new[] { text });
+                Assert.True(Ui.WaitFor(() => shows("2026-01-01 10:00:00")));
+
+                File.AppendAllText(csvPath, "2026-01-02 10:00:00,pc,user,Second,md5b,01234567SKY0002," + Environment.NewLine);
+                Assert.True(Ui.WaitFor(() => ((DataView)grid.DataSource).Count == 2));
+                Assert.True(Ui.WaitFor(() => shows("2026-01-02 10:00:00"), 5));
+            }
+        }
     }
 }

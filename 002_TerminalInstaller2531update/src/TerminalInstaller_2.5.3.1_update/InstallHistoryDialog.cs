@@ -86,6 +86,8 @@ namespace EllaNex.TerminalInstaller
                 DataView dataView = dataGrid.DataSource as DataView;
                 sort = dataView.Sort;
                 rowIndex = dataGrid.CurrentRowIndex;
+                if (Type.GetType("Mono.Runtime") != null) // Mono's DataGrid keeps the old table style's edit box over the refilled rows
+                    dataGrid.EndEdit(dataGrid.TableStyles[0].GridColumnStyles[dataGrid.CurrentCell.ColumnNumber], rowIndex, true);
             }
             DataTable dataTable = new DataTable("InstallHistoryTable");
             CreateDataColumns(dataTable);
