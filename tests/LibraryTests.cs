@@ -36,6 +36,10 @@ namespace EllaNex.Tests
             Assert.Equal(string.Empty, Password.Decrypt(null));
             Assert.Equal(string.Empty, Password.Decrypt("not base64!"));
             Assert.Equal(string.Empty, Password.Decrypt(Convert.ToBase64String(new byte[128])));
+
+            // The key pair is in the user's key store, not in the library
+            byte[] library = File.ReadAllBytes(typeof(Password).Assembly.Location);
+            Assert.DoesNotContain("<RSAKeyValue>", Encoding.Unicode.GetString(library) + Encoding.Unicode.GetString(library, 1, library.Length - 1));
         }
 
         [Fact]
@@ -77,6 +81,10 @@ namespace EllaNex.Tests
             Package plain = new Package(Packages.Create(_directory, "plain", null, "ARMBase-1.0.bin"));
             Assert.False(plain.LuaFramework);
             Assert.Empty(plain.BootPasswords);
+
+            // An image named outside the directory is refused
+            Package outside = new Package(Packages.Create(_directory, "outside", null, "../ARMAux-1.bin"));
+            Assert.Throws<LoaderException>(() => outside.ExtractImages(Path.Combine(_directory, "out")));
         }
 
         [Fact]

@@ -34,6 +34,13 @@ namespace EllaNex.Tests
                 booter.Start();
                 Assert.True(log.WaitFor("<WrongState>", mark));
                 booter.AbortBoot();
+
+                // Started again, it watches again
+                mark = log.Mark();
+                booter.StartBoot();
+                line.Terminal.PowerCycle();
+                Assert.True(log.WaitFor("<Reset>", mark));
+                booter.AbortBoot();
                 booter.Dispose();
             }
         }
@@ -41,19 +48,45 @@ namespace EllaNex.Tests
 
     public class EraserTests
     {
+        private static Eraser StartErase(TerminalLine line, Recorder log)
+        {
+            Eraser eraser = new Eraser(line.Port);
+            eraser.Progress += percent => log.Add("<" + percent + "%>");
+            eraser.Complete += result => log.Add("<" + result + ">");
+            eraser.StartErase();
+            return eraser;
+        }
+
         [Fact]
         public void EraserErasesWithProgress()
         {
             using (TerminalLine line = new TerminalLine())
             {
                 Recorder log = new Recorder();
-                Eraser eraser = new Eraser(line.Port);
-                eraser.Progress += percent => log.Add("<" + percent + "%>");
-                eraser.Complete += result => log.Add("<" + result + ">");
-                eraser.StartErase();
+                Eraser eraser = StartErase(line, log);
 
                 Assert.True(log.WaitFor("<Success>"));
                 log.AssertOrder("%>", "<100%>", "<Success>");
+                eraser.Dispose();
+            }
+        }
+
+        [Fact]
+        public void EraserEndsOnceWhenAbortedOrUnplugged()
+        {
+            using (TerminalLine line = new TerminalLine())
+            {
+                Recorder log = new Recorder();
+                Eraser eraser = StartErase(line, log);
+                Assert.True(log.WaitFor("%>"));
+                eraser.AbortErase();
+                Assert.EndsWith("%><Cancelled>", log.Log);
+                eraser.Dispose();
+
+                line.Terminal.Dispose();
+                log = new Recorder();
+                eraser = StartErase(line, log);
+                Assert.True(log.WaitFor("<ProtocolError>"));
                 eraser.Dispose();
             }
         }
@@ -143,6 +176,24 @@ namespace EllaNex.Tests
                 Assert.DoesNotContain("Failed", log.Log);
             }
         }
+
+        [Fact]
+        public void VerifierEndsWithAProtocolErrorWhenTheTerminalHangsOrIsUnplugged()
+        {
+            using (TerminalLine line = new TerminalLine())
+            {
+                Recorder log = VerifierTests.Verify(line, verifier =>
+                {
+                    verifier.VerifyLimitSeconds = 5;
+                    verifier.MobileID += id => line.Terminal.Hung = true;
+                });
+                log.AssertOrder("<01234567SKY89AB>", "<Complete ProtocolError>");
+
+                line.Terminal.Dispose();
+                log = VerifierTests.Verify(line, verifier => { });
+                Assert.Equal("<Complete ProtocolError>", log.Log);
+            }
+        }
     }
 
     public class LoaderTests : IDisposable
@@ -154,7 +205,7 @@ namespace EllaNex.Tests
             Directory.Delete(_directory, true);
         }
 
-        private static Recorder Load(TerminalLine line, string packagePath, Action<Loader> setup = null)
+        private static Recorder Load(TerminalLine line, string packagePath, Action<Loader> setup = null, string[] filenames = null)
         {
             Recorder log = new Recorder();
             Loader loader = new Loader(line.Port);
@@ -165,7 +216,7 @@ namespace EllaNex.Tests
             {
                 setup(loader);
             }
-            loader.StartPackageDownload(packagePath, null);
+            loader.StartPackageDownload(packagePath, filenames);
             Assert.True(log.WaitFor("<Complete "));
             loader.Dispose();
             return log;
@@ -205,7 +256,7 @@ namespace EllaNex.Tests
         }
 
         [Fact]
-        public void LoaderEndsWithAProtocolErrorOnACrcError()
+        public void LoaderEndsWithAProtocolErrorOnACrcErrorOrAnImageItCannotRead()
         {
             using (TerminalLine line = new TerminalLine())
             {
@@ -222,6 +273,10 @@ namespace EllaNex.Tests
                 });
                 log.AssertOrder("<ARMBase Loading 1.0>", "<ARMBase Failed 1.0>", "<Complete ProtocolError>");
                 Assert.DoesNotContain("<ARMAux Loading", log.Log);
+
+                log = Load(line, package, null, new[] { Path.Combine(_directory, "ARMBase-2.0.bin") });
+                Assert.DoesNotContain("Loading", log.Log);
+                Assert.EndsWith("<Complete ProtocolError>", log.Log);
             }
         }
 

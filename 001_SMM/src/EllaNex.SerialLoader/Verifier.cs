@@ -216,7 +216,7 @@ namespace EllaNex.SerialLoader
 
         SendComplete(Loader.CompleteResultEnum.Success);
       }
-      catch (VerifierException x)
+      catch (Exception x)
       {
         SendTextUpdate("\rException: " + x.Message + "\r");
         bool requestedStop = _abortRequest;
@@ -227,7 +227,7 @@ namespace EllaNex.SerialLoader
           {
             ExitPassthru();
           }
-          catch (VerifierException) {}
+          catch (Exception) {}
         }
         if (!requestedStop) SendComplete(Loader.CompleteResultEnum.ProtocolError);
       }
@@ -344,7 +344,7 @@ namespace EllaNex.SerialLoader
 
     private CLIMode GetCLIModeAfterCR()
     {
-      _response = string.Empty;
+      lock (this) _response = string.Empty;
       for (int i = 0; i <= 5; ++i)
       {
         Send(CR);
@@ -357,7 +357,7 @@ namespace EllaNex.SerialLoader
 
     private CLIMode GetCLIMode(bool assumeAT = false)
     {
-      _response = string.Empty;
+      lock (this) _response = string.Empty;
       for (int i = 0; i < 6; ++i)
       {
         int j = i;
@@ -401,7 +401,7 @@ namespace EllaNex.SerialLoader
 
     private CLIMode GetCLIModeAT()
     {
-      _response = string.Empty;
+      lock (this) _response = string.Empty;
       for (int i = 0; i <= 1; ++i)
       {
         switch (i)
@@ -561,7 +561,7 @@ namespace EllaNex.SerialLoader
         {
           SendCommand("gprs\r", true);
 
-          if (_response.Contains("Network: REGISTERED"))
+          if (!gprsRegistration && _response.Contains("Network: REGISTERED"))
           {
             gprsRegistration = true;
             VerifyStateEvent(slot == 1 ? VerifyTypeEnum.GPRS1Registration : VerifyTypeEnum.GPRS2Registration, VerifyStateEnum.Completed);
@@ -571,7 +571,7 @@ namespace EllaNex.SerialLoader
           if (match.Success)
           {
             int rssi = 0;
-            if (int.TryParse(match.Result("${RSSI}"), out rssi) && rssi > signalLevel)
+            if (!gprsSignal && int.TryParse(match.Result("${RSSI}"), out rssi) && rssi > signalLevel)
             {
               gprsSignal = true;
               VerifyStateEvent(slot == 1 ? VerifyTypeEnum.GPRS1SignalStrength : VerifyTypeEnum.GPRS2SignalStrength, VerifyStateEnum.Completed);
@@ -704,14 +704,16 @@ namespace EllaNex.SerialLoader
 
     private CLIMode SendCommand(string command, bool wait)
     {
-      _response = string.Empty;
+      lock (this) _response = string.Empty;
       Send(command);
       CLIMode mode = CLIMode.UNKNOWN;
       if (wait)
       {
+        DateTime startTime = DateTime.Now;
         do
         {
           if (_abortRequest) throw new VerifierException("Stopped");
+          if (DateTime.Now.Subtract(startTime).TotalSeconds > VerifyLimitSeconds) throw new VerifierException("Timeout waiting for command prompt");
           Thread.Sleep(100);
           mode = CheckForPrompt();
         } while (mode == CLIMode.UNKNOWN);

@@ -54,6 +54,11 @@ namespace EllaNex.SerialLoader
 			using (ZipFile zipFile = ZipFile.Read (_path)) {
 				foreach (ZipEntry entry in zipFile) {
 					if (!entry.IsDirectory && entry.FileName != PACKAGEXML) {
+						// An image stays inside the directory
+						string fullPath = Path.GetFullPath (Path.Combine (directory, entry.FileName));
+						if (!fullPath.StartsWith (Path.GetFullPath (directory).TrimEnd (Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal)) {
+							throw new LoaderException ("image outside the package directory: " + entry.FileName);
+						}
 						entry.Extract (directory, ExtractExistingFileAction.OverwriteSilently);
 						filenames.Add (Path.Combine (directory, entry.FileName));
 					}

@@ -68,6 +68,7 @@ namespace EllaNex.SerialLoader {
         _abortRequest = true;
         _bootThread.Join();
         _bootThread = null;
+        _abortRequest = false;
       }
     }
 
@@ -84,7 +85,9 @@ namespace EllaNex.SerialLoader {
     private void BootThread() {
       DateTime bootCRTime = DateTime.Now;
       CLIMode cliMode;
-      _response = string.Empty;
+      lock (this) {
+        _response = string.Empty;
+      }
       Send("\r");
       do {      
         if (_promptTime != DateTime.MinValue) {
@@ -115,7 +118,9 @@ namespace EllaNex.SerialLoader {
 
         cliMode = this.CheckForPrompt();
         if (cliMode == CLIMode.ARM_BOOT || cliMode == CLIMode.ARM_BASE) {
-          _response = string.Empty;
+          lock (this) {
+            _response = string.Empty;
+          }
           _promptTime = DateTime.Now;
           if (DateTime.Now.Subtract(_resetTime).TotalSeconds < 5) {
             _resetTime = DateTime.MinValue;
@@ -243,7 +248,11 @@ namespace EllaNex.SerialLoader {
     private void Send(string text) {
       if (text != null) {
         if (_serialPort != null && _serialPort.IsOpen) {
-          _serialPort.Write(text);
+          try {
+            _serialPort.Write(text);
+          } catch (Exception) {
+            // the port is gone (a start then times out)
+          }
         }
       }
     }

@@ -124,9 +124,11 @@ namespace EllaNex.SerialLoader {
           }
         } while (cliMode == CLIMode.UNKNOWN);
         throw new LoaderException("unexpected response while erasing");
-      } catch (LoaderException e) {
+      } catch (Exception e) {
         this.TextEvent("\rException: " + e.Message + "\r");
-        this.CompleteEvent(Loader.CompleteResultEnum.ProtocolError);
+        if (!_abortRequest) {
+          this.CompleteEvent(Loader.CompleteResultEnum.ProtocolError);
+        }
       }
     }
 
@@ -183,7 +185,9 @@ namespace EllaNex.SerialLoader {
     }
 
     private CLIMode GetCLIModeAfterCR() {
-      _response = string.Empty;      
+      lock (this) {
+        _response = string.Empty;
+      }
       for (int retry = 0; retry <= 5; retry++) {
         this.Send(CR);
         Thread.Sleep(1000);
@@ -196,7 +200,9 @@ namespace EllaNex.SerialLoader {
     }
 
     private CLIMode GetCLIMode(bool assumeAT = false) {
-      _response = string.Empty;      
+      lock (this) {
+        _response = string.Empty;
+      }
       for (int retry = 0; retry < 5; retry++) {
         int command = retry;
         if (assumeAT) {
@@ -240,15 +246,21 @@ namespace EllaNex.SerialLoader {
     }
 
     private CLIMode SendCommand(string command, bool wait, int delaySecs = 0) {
-      _response = string.Empty;      
+      lock (this) {
+        _response = string.Empty;
+      }
       this.Send(command);
       if (delaySecs != 0) {
         Thread.Sleep(delaySecs * 1000);
       }
       CLIMode cliMode = CLIMode.UNKNOWN;
       if (wait) {
+        DateTime startTime = DateTime.Now;
         DateTime bootTime = DateTime.Now;
         do {
+          if (DateTime.Now.Subtract(startTime).TotalSeconds > 30) {
+            throw new LoaderException("timeout waiting for prompt");
+          }
           if (DateTime.Now.Subtract(bootTime).TotalSeconds > 5) {
             bootTime = DateTime.Now;
             this.Send("\r");

@@ -202,7 +202,7 @@ namespace EllaNex.SerialLoader {
       } catch (TimeoutException e) {
         this.TextEvent("\rException: " + e.Message + "\r");
         this.CompleteEvent(CompleteResultEnum.Timeout);
-      } catch (LoaderException e) {
+      } catch (Exception e) {
         this.TextEvent("\rException: " + e.Message + "\r");
         if (!_abortRequest) {
           this.CompleteEvent(CompleteResultEnum.ProtocolError);
@@ -305,7 +305,9 @@ namespace EllaNex.SerialLoader {
     }
 
     private void SendReset(string command) {
-      _response = string.Empty;
+      lock (this) {
+        _response = string.Empty;
+      }
       this.Send(command);
       this.InterruptReset();
     }
@@ -372,7 +374,9 @@ namespace EllaNex.SerialLoader {
     }
 
     private CLIMode SendCommand(string command, string reply = null, int timeoutSecs = TIMEOUT_SECS) {
-      _response = string.Empty;
+      lock (this) {
+        _response = string.Empty;
+      }
       this.Send(command);
       return this.WaitForPrompt(reply, timeoutSecs);
     }
