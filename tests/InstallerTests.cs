@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using EllaNex.SerialLoader;
 using EllaNex.TerminalInstaller;
@@ -49,6 +51,8 @@ namespace EllaNex.Tests
                 string stored = Settings.Default.BootPassword;
                 Assert.NotEqual("boot secret", stored);
                 Assert.Equal("boot secret", Password.Decrypt(stored, TerminalInstallerForm.CRYPTKEY));
+                byte[] program = File.ReadAllBytes(typeof(TerminalInstallerForm).Assembly.Location);
+                Assert.DoesNotContain("<RSAKeyValue>", Encoding.Unicode.GetString(program) + Encoding.Unicode.GetString(program, 1, program.Length - 1));
 
                 window.SetOption("bootPasswordTextBox", "other", false);
                 Assert.Equal(stored, Settings.Default.BootPassword);

@@ -150,6 +150,10 @@ namespace EllaNex.Tests
             Ui.Invoke(() => packages.SelectedItem = packages.Items.Cast<object>().Single(item => item.ToString() == "Broken"));
             _window.Connect();
 
+            // An install with it fails at once
+            _window.Click("installToolStripButton");
+            Assert.True(Ui.WaitFor(() => _window.Status == "Load failed"));
+
             _window.Click("loadToolStripButton");
             Assert.False(_window.WaitForLog("Loading package", 3));
             Assert.Empty(_window.Items);
@@ -281,9 +285,9 @@ namespace EllaNex.Tests
                 {
                     DataRowView row = ((DataView)history.dataGrid.DataSource).Cast<DataRowView>().First(shown => (string)shown["Package File"] == "Second");
                     row.BeginEdit();
-                    row["Notes"] = "antenna, replaced";
+                    row["Notes"] = "antenna, replaced by Zo\u00eb";
                     row.EndEdit();
-                    return File.ReadAllText(csvPath).Contains(",Second,md5b,01234567SKY0002,antenna  replaced");
+                    return File.ReadAllText(csvPath).Contains(",Second,md5b,01234567SKY0002,antenna  replaced by Zo\u00eb");
                 }));
 
                 string exportAll = Path.Combine(_directory, "all.csv");

@@ -305,7 +305,7 @@ namespace EllaNex.TerminalInstaller
             StreamWriter sw = null;
             try
             {
-                sw = new StreamWriter(csvPath, false, Encoding.ASCII);
+                sw = new StreamWriter(csvPath, false, Encoding.UTF8);
                 sw.WriteLine(TerminalInstallerForm.GetCsvHeader());
                 foreach (DataRow dataRow in dataRows)
                 {

@@ -116,6 +116,8 @@ namespace EllaNex.TerminalInstaller
             {
                 packageDirectoryTextBox.Text = folderBrowserDialog.SelectedPath;
             }
+
+            folderBrowserDialog.Dispose();
         }
 
         #endregion

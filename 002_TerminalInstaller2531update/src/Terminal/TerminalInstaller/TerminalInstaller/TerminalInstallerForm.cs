@@ -22,7 +22,8 @@ namespace EllaNex.TerminalInstaller
         #region Constants and fields
 
         private const string CSVFILE = "TerminalInstaller.csv";
-        internal const string CRYPTKEY = "<RSAKeyValue><Modulus>klIBM/WBCa30AZrA0BO5zwdNRwKjfF68XUha7Y6upnQtSllskJNFfc4aCWRaKMN/1LVLUb6olpL7c5oBYL9Oq1ULGuhq2Iy987Z1GSzwD44Mfo2xu1r9TTzzGyT6FDU2EqPICUENwEKOTqkuU9mT+UBsMqj2nDOs3kwo0ojPTD8=</Modulus><Exponent>AQAB</Exponent><P>pX55+gCSfoFumLlzkWM9FBfnhur6rm9tp2JeJVzD24li+tj2CkQ1mkHC0j68zvx9oCGWwWwz05+MFuG9gBg8lQ==</P><Q>4lcqmThctd3ImX8n6lar4qLUrWbPPDsVx6gRBW3wPPnXeXtTetdFfNvAHqcb4d4KXIn0D8P99aO4NLF4RKgcgw==</Q><DP>IAbw/iPcNeVAjQfeyLUm3dueb+rLprRjyS/tPlfMg5D7+cXBH82Bfh/Z3yxLB9evTC0T6szQ3tSSnN8E+GQ4XQ==</DP><DQ>fcKs+qFkcfCfCxqp1Pz/WFfdD9P2BaNWwK7Tdk7VkyvG28r4YWLHS07WerGjPmafHzfPkgr2SswDB9Qr3QoDfQ==</DQ><InverseQ>eZrwGoJ++NXMvJWgeMRrPkxhJKcmOtFmrQ+a0TFBTkcUj/uDERJj9Pg9icCUy2o/9MRTUaQZSifasI85dR8UPQ==</InverseQ><D>ARChu5wU1VozxXM35gvOtWgLMvIc+IHEAzXMm6AHO2TrE3h1JtQ7lD/Uxq65TUSnAIhVRQILPhVRyTScv/SEgQ3iTrsuAtHG1r5rpkqM51kAmlaGMT6tC5T5FY9bmup6jsJBqGqYx9IaHxF3TZYtS1q/4zjZ09p0bE+Gxz5SEYk=</D></RSAKeyValue>";
+        // The key container that keeps the RSA key pair for the boot password in the user's key store
+        internal const string CRYPTKEY = "EllaNex.TerminalInstaller";
 
         private SerialPort _serialPort;
         private Booter _booter;
@@ -992,6 +993,9 @@ namespace EllaNex.TerminalInstaller
 
             if (!File.Exists(_packagePath))
             {
+                Failed();
+                AppendDetails(CommonResource.LoadFailed);
+                SetState(StateEnum.Failed, CommonResource.LoadFailed);
                 return;
             }
 
@@ -1004,6 +1008,9 @@ namespace EllaNex.TerminalInstaller
             }
             catch (Ionic.Zip.ZipException)
             {
+                Failed();
+                AppendDetails(CommonResource.LoadFailed);
+                SetState(StateEnum.Failed, CommonResource.LoadFailed);
                 return;
             }
 
@@ -1448,6 +1455,9 @@ namespace EllaNex.TerminalInstaller
                                 break;
                             case Loader.LoadTypeEnum.ARMBase:
                                 loadText = CommonResource.ARM_BASE;
+                                break;
+                            case Loader.LoadTypeEnum.ARMAux:
+                                loadText = CommonResource.ARM_AUX;
                                 break;
                             case Loader.LoadTypeEnum.FileSystem:
                                 loadText = CommonResource.FILE_SYS;

@@ -11,7 +11,7 @@ namespace EllaNex.TerminalInstaller
                {
                     var bounds = new Rectangle(Point.Empty, e.Item.Size);
                     e.Graphics.FillRectangle(Brushes.LightGray, bounds);
-                    e.Graphics.DrawRectangle(Pens.DarkGray, bounds);
+                    e.Graphics.DrawRectangle(Pens.DarkGray, 0, 0, bounds.Width - 1, bounds.Height - 1);
                     return;
                }
 
