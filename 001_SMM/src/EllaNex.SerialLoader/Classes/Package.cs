@@ -50,13 +50,13 @@ namespace EllaNex.SerialLoader
 		public string[] ExtractImages (string directory)
 		{
 			List<string> filenames = new List<string> ();
+			string fullDirectory = Path.GetFullPath (directory).TrimEnd (Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
 			using (ZipFile zipFile = ZipFile.Read (_path)) {
 				foreach (ZipEntry entry in zipFile) {
 					if (!entry.IsDirectory && entry.FileName != PACKAGEXML) {
 						// An image stays inside the directory
-						string fullPath = Path.GetFullPath (Path.Combine (directory, entry.FileName));
-						if (!fullPath.StartsWith (Path.GetFullPath (directory).TrimEnd (Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal)) {
+						if (!Path.GetFullPath (Path.Combine (directory, entry.FileName)).StartsWith (fullDirectory, StringComparison.Ordinal)) {
 							throw new LoaderException ("image outside the package directory: " + entry.FileName);
 						}
 						entry.Extract (directory, ExtractExistingFileAction.OverwriteSilently);
