@@ -1,6 +1,4 @@
-using System;
 using System.Linq;
-using System.Threading;
 
 namespace EllaNex.SerialLoader {
   using System;
@@ -26,7 +24,7 @@ namespace EllaNex.SerialLoader {
 
     #region Private data
     private int _progressCount;
-    private const byte CR = (byte)13;
+    private const byte CR = 13;
     private enum CLIMode {
       UNKNOWN,
       ARM_BOOT,
@@ -67,7 +65,7 @@ namespace EllaNex.SerialLoader {
     public void StartErase() {
       _eraseThread = new Thread(this.EraseThread);
       _eraseThread.CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
-      _eraseThread.Name = "Verify";
+      _eraseThread.Name = "Erase";
       _eraseThread.IsBackground = true;
       _eraseThread.Start();
     }

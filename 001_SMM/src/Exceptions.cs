@@ -1,5 +1,4 @@
 using System;
-using System.IO.Ports;
 
 namespace EllaNex.SerialLoader
 {

@@ -21,8 +21,8 @@ namespace EllaNex.SerialLoader
 
 				byte[] encryptedBytes = Convert.FromBase64String (encryptedString);
 				byte[] decryptedBytes = rsa.Decrypt (encryptedBytes, true);
-                return System.Text.Encoding.UTF8.GetString(decryptedBytes);
-			} catch (System.Exception) {
+                return Encoding.UTF8.GetString(decryptedBytes);
+			} catch (Exception) {
 				// Missing/mismatch of keys, corrupted data etc.
 				return String.Empty;
 			}
@@ -33,7 +33,7 @@ namespace EllaNex.SerialLoader
 			// Crypt Provider, with the key pair of the key container given
 			RSACryptoServiceProvider rsa = new RSACryptoServiceProvider (new CspParameters { KeyContainerName = cryptKey });
 
-            byte[] decryptedBytes = System.Text.Encoding.UTF8.GetBytes(decryptedString);											
+            byte[] decryptedBytes = Encoding.UTF8.GetBytes(decryptedString);											
 			byte[] encryptedBytes = rsa.Encrypt (decryptedBytes, true);
 			return Convert.ToBase64String (encryptedBytes);
 		}

@@ -75,7 +75,7 @@ namespace EllaNex.SerialLoader
     public string BootPassword { get; set; }
     public string PackagePath { get; set; }
     public string TerminalID { get; set; }
-    private EllaNex.Common.Crc16 _crc = new EllaNex.Common.Crc16(EllaNex.Common.InitialCrcValue.NonZero1);
+    private Crc16 _crc = new Crc16(InitialCrcValue.NonZero1);
 
     private Regex _okRegex = new Regex("\r\nOK\r\n\\*[0-9A-F][0-9A-F][0-9A-F][0-9A-F]\r\n$");
     private Regex _errorRegex = new Regex("\r\nERROR\r\n\\*[0-9A-F][0-9A-F][0-9A-F][0-9A-F]\r\n$");
