@@ -434,7 +434,7 @@ namespace EllaNex.TerminalInstaller
         }
 
         // Window is closing
-        private void InstallVerifyForm_FormClosing(object sender, FormClosingEventArgs e)
+        private void TerminalInstallerForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             Properties.Settings.Default.Save();
             CloseSession();
@@ -556,7 +556,7 @@ namespace EllaNex.TerminalInstaller
         }
 
         // Initialize verify list view item
-        private void InitializeVerifyListView(Verifier.VerifyTypeEnum verifyType, string text)
+        private void InitializeVerifyListViewItem(Verifier.VerifyTypeEnum verifyType, string text)
         {
             ListViewItem listViewItem = loadListView.Items.Add(text);
             listViewItem.Tag = verifyType;
@@ -1117,28 +1117,28 @@ namespace EllaNex.TerminalInstaller
                         switch (verifyType)
                         {
                             case Verifier.VerifyTypeEnum.IDPRegistration:
-                                InitializeVerifyListView(Verifier.VerifyTypeEnum.IDPRegistration, CommonResource.IDPRegistration);
+                                InitializeVerifyListViewItem(Verifier.VerifyTypeEnum.IDPRegistration, CommonResource.IDPRegistration);
                                 break;
                             case Verifier.VerifyTypeEnum.IDPSignalStrength:
-                                InitializeVerifyListView(Verifier.VerifyTypeEnum.IDPSignalStrength, CommonResource.IDPSignalStrength);
+                                InitializeVerifyListViewItem(Verifier.VerifyTypeEnum.IDPSignalStrength, CommonResource.IDPSignalStrength);
                                 break;
                             case Verifier.VerifyTypeEnum.GPSFix:
-                                InitializeVerifyListView(Verifier.VerifyTypeEnum.GPSFix, CommonResource.GPSFix);
+                                InitializeVerifyListViewItem(Verifier.VerifyTypeEnum.GPSFix, CommonResource.GPSFix);
                                 break;
                             case Verifier.VerifyTypeEnum.GPSSatellites:
-                                InitializeVerifyListView(Verifier.VerifyTypeEnum.GPSSatellites, CommonResource.GPSSatellites);
+                                InitializeVerifyListViewItem(Verifier.VerifyTypeEnum.GPSSatellites, CommonResource.GPSSatellites);
                                 break;
                             case Verifier.VerifyTypeEnum.GPRS1Registration:
-                                InitializeVerifyListView(Verifier.VerifyTypeEnum.GPRS1Registration, CommonResource.GPRS1Registration);
+                                InitializeVerifyListViewItem(Verifier.VerifyTypeEnum.GPRS1Registration, CommonResource.GPRS1Registration);
                                 break;
                             case Verifier.VerifyTypeEnum.GPRS1SignalStrength:
-                                InitializeVerifyListView(Verifier.VerifyTypeEnum.GPRS1SignalStrength, CommonResource.GPRS1SignalStrength);
+                                InitializeVerifyListViewItem(Verifier.VerifyTypeEnum.GPRS1SignalStrength, CommonResource.GPRS1SignalStrength);
                                 break;
                             case Verifier.VerifyTypeEnum.GPRS2Registration:
-                                InitializeVerifyListView(Verifier.VerifyTypeEnum.GPRS2Registration, CommonResource.GPRS2Registration);
+                                InitializeVerifyListViewItem(Verifier.VerifyTypeEnum.GPRS2Registration, CommonResource.GPRS2Registration);
                                 break;
                             case Verifier.VerifyTypeEnum.GPRS2SignalStrength:
-                                InitializeVerifyListView(Verifier.VerifyTypeEnum.GPRS2SignalStrength, CommonResource.GPRS2SignalStrength);
+                                InitializeVerifyListViewItem(Verifier.VerifyTypeEnum.GPRS2SignalStrength, CommonResource.GPRS2SignalStrength);
                                 break;
                         }
                     }
@@ -1184,39 +1184,39 @@ namespace EllaNex.TerminalInstaller
                             break;
                     }
 
-                    string verifyType2 = null;
+                    string verifyTypeText = null;
 
                     switch (verifyType)
                     {
                         case Verifier.VerifyTypeEnum.IDPRegistration:
-                            verifyType2 = CommonResource.IDPRegistration;
+                            verifyTypeText = CommonResource.IDPRegistration;
                             break;
                         case Verifier.VerifyTypeEnum.IDPSignalStrength:
-                            verifyType2 = CommonResource.IDPSignalStrength;
+                            verifyTypeText = CommonResource.IDPSignalStrength;
                             break;
                         case Verifier.VerifyTypeEnum.GPSFix:
-                            verifyType2 = CommonResource.GPSFix;
+                            verifyTypeText = CommonResource.GPSFix;
                             break;
                         case Verifier.VerifyTypeEnum.GPSSatellites:
-                            verifyType2 = CommonResource.GPSSatellites;
+                            verifyTypeText = CommonResource.GPSSatellites;
                             break;
                         case Verifier.VerifyTypeEnum.GPRS1Registration:
-                            verifyType2 = CommonResource.GPRS1Registration;
+                            verifyTypeText = CommonResource.GPRS1Registration;
                             break;
                         case Verifier.VerifyTypeEnum.GPRS1SignalStrength:
-                            verifyType2 = CommonResource.GPRS1SignalStrength;
+                            verifyTypeText = CommonResource.GPRS1SignalStrength;
                             break;
                         case Verifier.VerifyTypeEnum.GPRS2Registration:
-                            verifyType2 = CommonResource.GPRS2Registration;
+                            verifyTypeText = CommonResource.GPRS2Registration;
                             break;
                         case Verifier.VerifyTypeEnum.GPRS2SignalStrength:
-                            verifyType2 = CommonResource.GPRS2SignalStrength;
+                            verifyTypeText = CommonResource.GPRS2SignalStrength;
                             break;
                     }
 
-                    if (verifyText != null && verifyType2 != null)
+                    if (verifyText != null && verifyTypeText != null)
                     {
-                        AppendDetails(string.Format(verifyText, verifyType2));
+                        AppendDetails(string.Format(verifyText, verifyTypeText));
                     }
                 }
             }
@@ -1831,7 +1831,7 @@ namespace EllaNex.TerminalInstaller
 
         #endregion
 
-        #region CVS
+        #region CSV
 
         // Return the CSV file path
         public static string GetCsvFilePath()
@@ -1871,7 +1871,7 @@ namespace EllaNex.TerminalInstaller
             return hexString.ToString();
         }
 
-        // Write CVS line
+        // Write CSV line
         private void WriteCSV()
         {
             string userName = string.Empty;
@@ -2367,7 +2367,7 @@ namespace EllaNex.TerminalInstaller
             this.Controls.Add(this.statusStrip);
             this.MaximizeBox = false;
             this.Name = "TerminalInstallerForm";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.InstallVerifyForm_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.TerminalInstallerForm_FormClosing);
             this.Shown += new System.EventHandler(this.TerminalInstallerForm_Shown);
             this.sessionToolStrip.ResumeLayout(false);
             this.sessionToolStrip.PerformLayout();
