@@ -24,10 +24,10 @@ case "$command" in
     exec mono stubs/TerminalStandIn/bin/Debug/net48/TerminalStandIn.exe "$@"
     ;;
   example)
-    exec mono 001_SMM/Example/bin/Debug/net48/Example.exe "$@"
+    exec mono EllaNex.SerialLoader/Example/bin/Debug/net48/Example.exe "$@"
     ;;
   installer)
-    exec "${display[@]}" mono 002_TerminalInstaller2531update/src/bin/Debug/net48/TerminalInstaller.exe
+    exec "${display[@]}" mono EllaNex.TerminalInstaller/src/bin/Debug/net48/TerminalInstaller.exe
     ;;
   *)
     echo "usage: $0 test | terminal <port> [options] | example <port> erase | example <port> load <package> [image files] | installer" >&2
